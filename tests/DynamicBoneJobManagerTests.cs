@@ -150,7 +150,7 @@ namespace DynamicBoneBurst.Tests
         {
             Transform[] outside = Chain(Vector3.zero, 2);
             Transform[] inside = Chain(new Vector3(0f, 0f, 5f), 2);
-            Transform colliders = Object("colliders", Vector3.zero).transform;
+            Transform colliders = NewObject("colliders", Vector3.zero).transform;
             int below = _manager.RegisterCollider(colliders, new Vector3(1f, -0.5f, 0f), 0.3f, 0f, ColliderDirection.Y, ColliderBound.Outside, true);
             int around = _manager.RegisterCollider(colliders, new Vector3(1f, 0f, 5f), 0.3f, 0f, ColliderDirection.Y, ColliderBound.Inside, true);
             _manager.RegisterDynamicBone(Bone(outside) with { Force = Down, ColliderHandles = new[] { below } });
@@ -197,7 +197,7 @@ namespace DynamicBoneBurst.Tests
         public void Collider_updates_enabling_and_removal_change_what_the_bone_meets()
         {
             Transform[] chain = Chain(Vector3.zero, 2);
-            Transform colliderTransform = Object("collider", Vector3.zero).transform;
+            Transform colliderTransform = NewObject("collider", Vector3.zero).transform;
             int collider = _manager.RegisterCollider(colliderTransform, new Vector3(1f, 0f, 0f), 0.3f, 0f, ColliderDirection.Y, ColliderBound.Inside, true);
             _manager.RegisterDynamicBone(Bone(chain) with { Force = Down, ColliderHandles = new[] { collider } });
 
@@ -239,8 +239,8 @@ namespace DynamicBoneBurst.Tests
         {
             Transform[] byCamera = Chain(Vector3.zero);
             Transform[] byReference = Chain(new Vector3(0f, 0f, 5f));
-            Transform reference = Object("reference", new Vector3(0f, 0f, 5f)).transform;
-            Camera camera = Object("camera", new Vector3(0f, 0f, 100f)).AddComponent<Camera>();
+            Transform reference = NewObject("reference", new Vector3(0f, 0f, 5f)).transform;
+            Camera camera = NewObject("camera", new Vector3(0f, 0f, 100f)).AddComponent<Camera>();
             _manager.RegisterDynamicBone(Bone(byCamera) with { Force = Down, DistantDisable = true, DistanceToObject = 10f });
             _manager.RegisterDynamicBone(Bone(byReference) with { Force = Down, DistantDisable = true, DistanceToObject = 10f, ReferenceObject = reference });
 
@@ -326,7 +326,7 @@ namespace DynamicBoneBurst.Tests
                 handles.Add(_manager.RegisterDynamicBone(Bone(chain)));
             }
             int collider = _manager.RegisterCollider(held[0], new Vector3(1f, 0f, 0f), 0.2f, 0f, ColliderDirection.Y, ColliderBound.Inside, true);
-            Camera camera = Object("camera", new Vector3(0f, 0f, 100f)).AddComponent<Camera>();
+            Camera camera = NewObject("camera", new Vector3(0f, 0f, 100f)).AddComponent<Camera>();
             var zero = Vector3.zero;
             var side = new Vector3(0f, -0.05f, 0.05f);
 

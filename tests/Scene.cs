@@ -17,7 +17,7 @@ namespace DynamicBoneBurst.Tests
         protected const float Dt = 1f / 60f;
         private readonly List<GameObject> _objects = new();
 
-        protected GameObject Object(string name, Vector3 position)
+        protected GameObject NewObject(string name, Vector3 position)
         {
             var go = new GameObject(name);
             go.transform.localPosition = position;
@@ -32,7 +32,7 @@ namespace DynamicBoneBurst.Tests
         protected Transform[] Chain(Vector3 position, int count = 3)
         {
             var chain = new Transform[count];
-            Transform parent = Object("owner", position).transform;
+            Transform parent = NewObject("owner", position).transform;
             for (int i = 0; i < count; i++)
             {
                 chain[i] = new GameObject("bone" + i).transform;

@@ -64,9 +64,9 @@ public class DynamicBone : MonoBehaviour
 
     // Not inlined, so the hooks patched into these bodies see every call.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetWeight(float w)
+    public void SetWeight(float weight)
     {
-        m_Weight = w;
+        m_Weight = weight;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
