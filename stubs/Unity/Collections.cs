@@ -6,10 +6,6 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid,
-        None,
-        Temp,
-        TempJob,
         Persistent,
     }
 

@@ -10,18 +10,12 @@ namespace Unity.Burst
 {
     public enum FloatMode
     {
-        Default,
-        Strict,
-        Deterministic,
         Fast,
     }
 
     public enum FloatPrecision
     {
         Standard,
-        High,
-        Medium,
-        Low,
     }
 
     [AttributeUsage(AttributeTargets.Struct | AttributeTargets.Class | AttributeTargets.Method)]

@@ -23,11 +23,7 @@ namespace Unity.Mathematics
 
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
-        public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
-        public static float3 operator *(float a, float3 b) => b * a;
-        public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
 
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
