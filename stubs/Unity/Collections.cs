@@ -31,7 +31,7 @@ namespace Unity.Collections
     }
 
     /// <summary>
-    /// A view of the first Length items of a storage; default is not created.
+    /// A view of the first Length items of a storage, which it shares with its list.
     /// </summary>
     public struct NativeArray<T> where T : struct
     {
