@@ -2,7 +2,6 @@
 // that src/ calls, with the conversions to and from the engine's Vector3, Quaternion and
 // Matrix4x4. Matrices are column-major as in Unity (c3 holds the translation).
 using System;
-using Num = System.Numerics;
 
 namespace Unity.Mathematics
 {
@@ -67,8 +66,6 @@ namespace Unity.Mathematics
 
         public static implicit operator quaternion(UnityEngine.Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
         public static implicit operator UnityEngine.Quaternion(quaternion q) => new UnityEngine.Quaternion(q.value.x, q.value.y, q.value.z, q.value.w);
-
-        internal Num.Quaternion ToNumerics() => new Num.Quaternion(value.x, value.y, value.z, value.w);
     }
 
     public struct float3x3
@@ -160,10 +157,11 @@ namespace Unity.Mathematics
             return lenSq > 1e-35f ? new quaternion(normalize(q.value)) : defaultvalue;
         }
 
-        public static quaternion mul(quaternion a, quaternion b) => FromNumerics(a.ToNumerics() * b.ToNumerics());
-        public static float3 mul(quaternion q, float3 v) => FromNumerics(Num.Vector3.Transform(new Num.Vector3(v.x, v.y, v.z), q.ToNumerics()));
+        // The engine's Quaternion does the arithmetic, through the implicit conversions.
+        public static quaternion mul(quaternion a, quaternion b) => (UnityEngine.Quaternion)a * b;
+        public static float3 mul(quaternion q, float3 v) => (UnityEngine.Quaternion)q * (UnityEngine.Vector3)v;
 
-        public static quaternion inverse(quaternion q) => FromNumerics(Num.Quaternion.Inverse(q.ToNumerics()));
+        public static quaternion inverse(quaternion q) => UnityEngine.Quaternion.Inverse(q);
 
         public static float3 mul(float3x3 m, float3 v) => m.c0 * v.x + m.c1 * v.y + m.c2 * v.z;
         public static float3x3 mul(float3x3 a, float3x3 b) => new float3x3(mul(a, b.c0), mul(a, b.c1), mul(a, b.c2));
@@ -184,8 +182,5 @@ namespace Unity.Mathematics
                 new float3(r0.y, r1.y, r2.y) * invDet,
                 new float3(r0.z, r1.z, r2.z) * invDet);
         }
-
-        private static quaternion FromNumerics(Num.Quaternion q) => new quaternion(q.X, q.Y, q.Z, q.W);
-        private static float3 FromNumerics(Num.Vector3 v) => new float3(v.X, v.Y, v.Z);
     }
 }
