@@ -157,10 +157,18 @@ namespace DynamicBoneBurst
                 return;
             }
 
-            // The freed handle goes on a stack and is reused by the next registration. A stale
-            // handle held elsewhere will then refer to the new collider.
+            // The freed handle goes on a stack and is reused by the next registration, so bones
+            // that list it get -1 in its place, which the simulation skips. A stale handle held
+            // elsewhere will then refer to the new collider.
             _colliderHandleToDense[colliderHandle] = -1;
             _freeColliderHandles.Push(colliderHandle);
+            for (int i = 0; i < _boneColliderHandles.Length; i++)
+            {
+                if (_boneColliderHandles[i] == colliderHandle)
+                {
+                    _boneColliderHandles[i] = -1;
+                }
+            }
 
             _colliderTransforms.RemoveAtSwapBack(denseIdx);
             _colliderConfigs.RemoveAtSwapBack(denseIdx);

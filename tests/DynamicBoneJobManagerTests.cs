@@ -216,6 +216,10 @@ namespace DynamicBoneBurst.Tests
             Step(_manager, 60);
             Assert.True(Tip(chain).y < -0.5f, $"removed {Tip(chain)}");
             Assert.Equal(0, _manager.ActiveColliderCount);
+            // The next collider takes the freed handle, which the bone listed but never this one.
+            _manager.RegisterCollider(colliderTransform, new Vector3(1f, 0f, 0f), 0.3f, 0f, ColliderDirection.Y, ColliderBound.Inside, true);
+            Step(_manager, 60);
+            Assert.True(Tip(chain).y < -0.5f, $"reused {Tip(chain)}");
         }
 
         [Fact]
