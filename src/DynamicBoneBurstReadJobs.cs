@@ -28,7 +28,7 @@ namespace DynamicBoneBurst
             var localToWorld = (float4x4)transform.localToWorldMatrix;
             OwnerSnapshots[index] = new OwnerTransformSnapshot
             {
-                WorldPosition = (float3)p,
+                WorldPosition = p,
                 AbsLossyScaleX = DynamicBoneMath.ExtractAbsLossyScaleX(localToWorld, r),
                 IsValid = 1,
             };
@@ -53,7 +53,7 @@ namespace DynamicBoneBurst
 
             RefSnapshots[index] = new RefTransformSnapshot
             {
-                WorldPosition = (float3)transform.position,
+                WorldPosition = transform.position,
                 IsValid = 1,
             };
         }
@@ -85,11 +85,11 @@ namespace DynamicBoneBurst
             transform.GetLocalPositionAndRotation(out Vector3 lp, out Quaternion lr);
             ParticleSnapshots[particleIndex] = new ParticleTransformSnapshot
             {
-                LocalToWorld = (float4x4)transform.localToWorldMatrix,
-                WorldPosition = (float3)wp,
-                WorldRotation = (quaternion)wr,
-                LocalPosition = (float3)lp,
-                LocalRotation = (quaternion)lr,
+                LocalToWorld = transform.localToWorldMatrix,
+                WorldPosition = wp,
+                WorldRotation = wr,
+                LocalPosition = lp,
+                LocalRotation = lr,
                 IsValid = 1,
             };
         }
@@ -114,8 +114,8 @@ namespace DynamicBoneBurst
                 return;
             }
 
-            float4x4 localToWorld = (float4x4)transform.localToWorldMatrix;
-            quaternion worldRotation = (quaternion)transform.rotation;
+            float4x4 localToWorld = transform.localToWorldMatrix;
+            quaternion worldRotation = transform.rotation;
             float absLossyScaleX = DynamicBoneMath.ExtractAbsLossyScaleX(localToWorld, worldRotation);
             // Only X scale sizes the radius, but the endpoints pass through the full matrix, so
             // non-uniform scale stretches the capsule axis and not its radius.

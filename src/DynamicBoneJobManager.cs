@@ -447,7 +447,7 @@ namespace DynamicBoneBurst
                         // vector, scaled by EndLength. For example, a grandparent at (0,0,0) and a
                         // parent at (0,1,0) give the point (0,2,0). That point is taken into
                         // parent space, then multiplied by EndLength.
-                        entry.EndOffset = parent.InverseTransformPoint((parent.position * 2f - grandParent.position)) * reg.EndLength;
+                        entry.EndOffset = parent.InverseTransformPoint(parent.position * 2f - grandParent.position) * reg.EndLength;
                     }
                     else
                     {
@@ -799,7 +799,7 @@ namespace DynamicBoneBurst
                         Transform t = _particleTransforms[transformIdx];
                         if (t != null)
                         {
-                            float3 endPos = (float3)t.TransformPoint(p.EndOffset);
+                            float3 endPos = t.TransformPoint(p.EndOffset);
                             p.Position = endPos;
                             p.PrevPosition = endPos;
                         }

@@ -39,16 +39,14 @@ namespace DynamicBoneBurst
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static quaternion FromToRotation(float3 from, float3 to)
         {
-            float3 a = from;
-            float3 b = to;
-            float aSq = math.lengthsq(a);
-            float bSq = math.lengthsq(b);
+            float aSq = math.lengthsq(from);
+            float bSq = math.lengthsq(to);
             // A near-zero vector has no direction, so identity avoids dividing by almost nothing.
             if (aSq < 1e-12f || bSq < 1e-12f)
                 return quaternion.identity;
 
-            float3 aN = a * math.rsqrt(aSq);
-            float3 bN = b * math.rsqrt(bSq);
+            float3 aN = from * math.rsqrt(aSq);
+            float3 bN = to * math.rsqrt(bSq);
             float dot = math.dot(aN, bN);
             // Nearly parallel vectors would give a near-zero cross product to normalize, so
             // identity is returned.

@@ -162,7 +162,7 @@ namespace DynamicBoneBurst.BepInExExample
                 EndOffset = bone.m_EndOffset,
                 Gravity = bone.m_Gravity,
                 Force = bone.m_Force,
-                FreezeAxis = (BoneFreezeAxis)(byte)bone.m_FreezeAxis,
+                FreezeAxis = (BoneFreezeAxis)bone.m_FreezeAxis,
                 DistantDisable = bone.m_DistantDisable,
                 ReferenceObject = bone.m_ReferenceObject,
                 DistanceToObject = bone.m_DistanceToObject,
@@ -262,8 +262,8 @@ namespace DynamicBoneBurst.BepInExExample
                 col.m_Center,
                 col.m_Radius,
                 col.m_Height,
-                (ColliderDirection)(byte)col.m_Direction,
-                (ColliderBound)(byte)col.m_Bound,
+                (ColliderDirection)col.m_Direction,
+                (ColliderBound)col.m_Bound,
                 enabledNow);
 
             if (handle >= 0)
