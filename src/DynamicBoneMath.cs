@@ -75,18 +75,18 @@ namespace DynamicBoneBurst
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static void Collide(in ColliderWorldData collider, ref float3 particlePosition, float particleRadius)
         {
-            // Bound 0 pushes the particle out of the collider, and any other value keeps it
+            // Outside pushes the particle out of the collider, and any other value keeps it
             // inside.
             if (collider.IsCapsule == 0)
             {
-                if (collider.Bound == 0)
+                if (collider.Bound == (byte)ColliderBound.Outside)
                     OutsideSphere(ref particlePosition, particleRadius, collider.WorldP0, collider.WorldRadius);
                 else
                     InsideSphere(ref particlePosition, particleRadius, collider.WorldP0, collider.WorldRadius);
                 return;
             }
 
-            if (collider.Bound == 0)
+            if (collider.Bound == (byte)ColliderBound.Outside)
                 OutsideCapsule(ref particlePosition, particleRadius, collider.WorldP0, collider.WorldP1, collider.WorldRadius);
             else
                 InsideCapsule(ref particlePosition, particleRadius, collider.WorldP0, collider.WorldP1, collider.WorldRadius);

@@ -206,10 +206,10 @@ namespace DynamicBoneBurst
                 ParticleData particle = Particles[particleIndex];
                 if (particle.ParentLocalIndex >= 0)
                 {
-                    float3 eMove = particle.Position - particle.PrevPosition;
+                    float3 velocity = particle.Position - particle.PrevPosition;
                     float3 inertia = bone.ObjectMove * particle.Inert;
                     particle.PrevPosition = particle.Position + inertia;
-                    particle.Position += eMove * (1f - particle.Damping) + gravityForce + inertia;
+                    particle.Position += velocity * (1f - particle.Damping) + gravityForce + inertia;
                 }
                 else
                 {
@@ -262,18 +262,18 @@ namespace DynamicBoneBurst
                     // The target is where the animated pose puts the child, offset from the
                     // simulated parent.
                     float3 targetWorld = DynamicBoneMath.MultiplyVector(parentSnapshot.LocalToWorld, restPoint) + parent.Position;
-                    float3 fromParentToTarget = targetWorld - particle.Position;
-                    particle.Position += fromParentToTarget * particle.Elasticity;
+                    float3 particleToTarget = targetWorld - particle.Position;
+                    particle.Position += particleToTarget * particle.Elasticity;
 
                     if (stiffness > 0f)
                     {
-                        fromParentToTarget = targetWorld - particle.Position;
-                        float distance = math.length(fromParentToTarget);
+                        particleToTarget = targetWorld - particle.Position;
+                        float distance = math.length(particleToTarget);
                         // Example: restLen 1 and stiffness 0.75 allow 0.5 from the target.
                         // Stiffness 1 pins the particle to the target.
                         float maxDistance = restLen * (1f - stiffness) * 2f;
                         if (distance > maxDistance && distance > 0f)
-                            particle.Position += fromParentToTarget * ((distance - maxDistance) / distance);
+                            particle.Position += particleToTarget * ((distance - maxDistance) / distance);
                     }
                 }
 
@@ -374,11 +374,11 @@ namespace DynamicBoneBurst
                     {
                         float3 restPoint = hasChildTransform ? childSnapshot.LocalPosition : particle.EndOffset;
                         float3 targetWorld = DynamicBoneMath.MultiplyVector(parentSnapshot.LocalToWorld, restPoint) + parent.Position;
-                        float3 fromParentToTarget = targetWorld - particle.Position;
-                        float distance = math.length(fromParentToTarget);
+                        float3 particleToTarget = targetWorld - particle.Position;
+                        float distance = math.length(particleToTarget);
                         float maxDistance = restLen * (1f - stiffness) * 2f;
                         if (distance > maxDistance && distance > 0f)
-                            particle.Position += fromParentToTarget * ((distance - maxDistance) / distance);
+                            particle.Position += particleToTarget * ((distance - maxDistance) / distance);
                     }
 
                     float3 p2p = parent.Position - particle.Position;
